@@ -306,7 +306,7 @@ if (!isFirstRun)
 
     app.MapGet("/api/docpath/check", async (SystemRepository repo) =>
     {
-        var (ok, fehler, pfad) = await repo.CheckDocPathAsync();
+        var (ok, pfad, fehler) = await repo.CheckDocPathAsync();
         return Results.Ok(new { ok, fehler, pfad });
     }).RequireAuthorization();
 
