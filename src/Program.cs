@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -344,8 +345,10 @@ if (!isFirstRun)
     }).RequireAuthorization();
 
     // Logo-Datei hochladen + appsettings.Local.json aktualisieren
-    app.MapPost("/api/system/logo", async (HttpContext ctx, IWebHostEnvironment env) =>
+    app.MapPost("/api/system/logo", async (HttpContext ctx, IWebHostEnvironment env, IAntiforgery antiforgery) =>
     {
+        if (!await antiforgery.IsRequestValidAsync(ctx))
+            return Results.BadRequest(new { message = "Sicherheitstoken fehlt oder ist ungültig." });
         var form = await ctx.Request.ReadFormAsync();
         var logoPath = form["logoPath"].ToString().Trim();
 
@@ -364,6 +367,10 @@ if (!isFirstRun)
             await stream.CopyToAsync(fs);
             logoPath = destPath;
         }
+        // Ein angegebener Pfad muss im Upload-Ordner liegen
+        if (!string.IsNullOrWhiteSpace(logoPath) && !Path.GetFullPath(logoPath).StartsWith(
+                Path.GetFullPath(Path.Combine(env.WebRootPath ?? "wwwroot", "uploads")) + Path.DirectorySeparatorChar))
+            return Results.BadRequest(new { message = "Logo-Pfad muss im Upload-Ordner liegen." });
 
         var envPath = Path.Combine(env.ContentRootPath, "appsettings.Local.json");
         var node = System.Text.Json.Nodes.JsonNode.Parse(File.Exists(envPath) ? File.ReadAllText(envPath) : "{}") ?? new System.Text.Json.Nodes.JsonObject();
@@ -383,7 +390,7 @@ if (!isFirstRun)
         var json = node.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(envPath, json);
         return Results.Ok(new { ok = true, path = logoPath });
-    }).RequireAuthorization().DisableAntiforgery();
+    }).RequireAuthorization();
 
     // Heartbeat-Endpoint (API), damit der Client im Hintergrund die Session offen halten kann
     app.MapGet("/api/session/heartbeat", (HttpContext ctx) =>

@@ -43,6 +43,11 @@ public static class LoginSchutz
         var key = Key(benutzername, ip);
         var jetzt = DateTime.UtcNow;
 
+        // Veraltete Einträge aller Paare verwerfen
+        foreach (var eintrag in _versuche)
+            if ((jetzt - eintrag.Value.LetzterFehlversuch) > Verfall)
+                _versuche.TryRemove(eintrag);
+
         var neu = _versuche.AddOrUpdate(key,
             _ => new Versuch(1, DateTime.MinValue, jetzt),
             (_, alt) =>

@@ -13,9 +13,13 @@ public class LogoTests(TestApp app)
     /// <summary>A PNG other than the signature's, so the receipt holds a second image.</summary>
     private const string Logo = "iVBORw0KGgoAAAANSUhEUgAAAAMAAAABCAIAAACUgoPjAAAAEUlEQVR4nGOQs4r///8/kAQAFZ8EbOMkDeYAAAAASUVORK5CYII=";
 
-    private static MultipartFormDataContent Upload(byte[] daten, string dateiname)
+    /// <summary>The form as a page of the signed-in user posts it: with the antiforgery token of the layout.</summary>
+    private static async Task<MultipartFormDataContent> Formular(HttpClient client)
+        => new() { { new StringContent(TestApp.Token(await client.GetStringAsync("/Buchung"))), "__RequestVerificationToken" } };
+
+    private static async Task<MultipartFormDataContent> Upload(HttpClient client, byte[] daten, string dateiname)
     {
-        var form = new MultipartFormDataContent();
+        var form = await Formular(client);
         form.Add(new ByteArrayContent(daten), "file", dateiname);
         return form;
     }
@@ -35,7 +39,7 @@ public class LogoTests(TestApp app)
         var ohneLogo = await BilderImBeleg(client);
         var png = Convert.FromBase64String(Logo);
 
-        var antwort = await client.PostAsync("/api/system/logo", Upload(png, "firma.png"));
+        var antwort = await client.PostAsync("/api/system/logo", await Upload(client, png, "firma.png"));
         Assert.Equal(HttpStatusCode.OK, antwort.StatusCode);
         var ziel = Path.Combine(app.ContentRoot, "wwwroot", "uploads", "logo.png");
         Assert.Equal(png, File.ReadAllBytes(ziel));
@@ -54,7 +58,8 @@ public class LogoTests(TestApp app)
         Assert.Equal("image/png", datei.Content.Headers.ContentType?.MediaType);
         Assert.Equal(ohneLogo + 1, await BilderImBeleg(client));
 
-        var entfernen = new MultipartFormDataContent { { new StringContent(""), "logoPath" } };
+        var entfernen = await Formular(client);
+        entfernen.Add(new StringContent(""), "logoPath");
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/system/logo", entfernen)).StatusCode);
         Assert.False(File.Exists(ziel));
         Assert.False(JsonDocument.Parse(File.ReadAllText(Path.Combine(app.ContentRoot, "appsettings.Local.json"))).RootElement.TryGetProperty("Firmendaten", out _));
@@ -62,18 +67,30 @@ public class LogoTests(TestApp app)
     }
 
     [Fact]
-    public async Task Falsche_oder_zu_grosse_Datei_wird_abgelehnt()
+    public async Task Falsche_Datei_fremder_Pfad_oder_fehlendes_Token_wird_abgelehnt()
     {
         var (client, _) = await app.Angemeldet();
-        async Task Abgelehnt(byte[] daten, string name, string meldung)
+        async Task Abgelehnt(MultipartFormDataContent formular, string meldung)
         {
-            var antwort = await client.PostAsync("/api/system/logo", Upload(daten, name));
+            var antwort = await client.PostAsync("/api/system/logo", formular);
             Assert.Equal(HttpStatusCode.BadRequest, antwort.StatusCode);
             Assert.Equal(meldung, (await antwort.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
         }
 
-        await Abgelehnt([1, 2, 3], "logo.gif", "Nur PNG oder JPG erlaubt.");
-        await Abgelehnt(new byte[2 * 1024 * 1024 + 1], "logo.png", "Datei zu groß (max. 2 MB).");
+        await Abgelehnt(await Upload(client, [1, 2, 3], "logo.gif"), "Nur PNG oder JPG erlaubt.");
+        await Abgelehnt(await Upload(client, new byte[2 * 1024 * 1024 + 1], "logo.png"), "Datei zu groß (max. 2 MB).");
+
+        // Ein Pfad außerhalb des Upload-Ordners wird nicht gespeichert.
+        var fremd = Path.Combine(app.ContentRoot, "firma.png");
+        File.WriteAllBytes(fremd, Convert.FromBase64String(Logo));
+        var mitPfad = await Formular(client);
+        mitPfad.Add(new StringContent(fremd), "logoPath");
+        await Abgelehnt(mitPfad, "Logo-Pfad muss im Upload-Ordner liegen.");
+        Assert.NotEqual(fremd, (await client.GetFromJsonAsync<JsonElement>("/api/system/logo")).GetProperty("path").GetString());
+
+        // Ohne das Antiforgery-Token der Seite (etwa von einer fremden Seite aus) wird nichts geändert.
+        var ohneToken = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String(Logo)), "file", "logo.png" } };
+        await Abgelehnt(ohneToken, "Sicherheitstoken fehlt oder ist ungültig.");
         Assert.False(Directory.Exists(Path.Combine(app.ContentRoot, "wwwroot", "uploads")) &&
                      Directory.GetFiles(Path.Combine(app.ContentRoot, "wwwroot", "uploads")).Length > 0);
     }

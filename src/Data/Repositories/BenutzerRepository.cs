@@ -65,13 +65,12 @@ WHERE LOWER(benutzername) = LOWER(@benutzername)");
         // A user bound to a partner cannot be rebound here; any non-zero value counts as locked.
         if (user.LockedTp != 0) return false; // schon gesperrt
 
-        // Unlike the lookup this compares case-sensitively, so a differently cased name passes the
-        // check above yet updates no row while still returning true.
+        // The name as stored in the row found above, so a differently cased name updates that row.
         await using var cmd = _db.CreateCommand(
             "UPDATE benutzer SET lockedtp = @tp WHERE benutzername = @benutzername");
         // A null key stores 0, which leaves the user unlocked.
         cmd.Parameters.AddWithValue("tp", tpKey ?? 0);
-        cmd.Parameters.AddWithValue("benutzername", benutzername);
+        cmd.Parameters.AddWithValue("benutzername", user.Benutzername);
         await cmd.ExecuteNonQueryAsync();
         return true;
     }

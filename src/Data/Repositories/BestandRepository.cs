@@ -61,7 +61,7 @@ LIMIT 10");
             DateTime zeit = raw is DateTime dt
                 ? dt
                 : DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(raw)).LocalDateTime;
-            result.Add((zeit, reader.GetInt32(1), reader.GetString(2)));
+            result.Add((zeit, reader.GetInt32(1), reader.IsDBNull(2) ? "" : reader.GetString(2)));
         }
         return result;
     }
