@@ -351,6 +351,7 @@ if (!isFirstRun)
             return Results.BadRequest(new { message = "Sicherheitstoken fehlt oder ist ungültig." });
         var form = await ctx.Request.ReadFormAsync();
         var logoPath = form["logoPath"].ToString().Trim();
+        var uploadDir = Path.Combine(env.WebRootPath ?? "wwwroot", "uploads");
 
         if (ctx.Request.Form.Files.Count > 0)
         {
@@ -358,7 +359,6 @@ if (!isFirstRun)
             if (file.Length > 2 * 1024 * 1024) return Results.BadRequest(new { message = "Datei zu groß (max. 2 MB)." });
             var ext = Path.GetExtension(file.FileName).ToLowerInvariant();
             if (ext != ".png" && ext != ".jpg" && ext != ".jpeg") return Results.BadRequest(new { message = "Nur PNG oder JPG erlaubt." });
-            var uploadDir = Path.Combine(env.WebRootPath ?? "wwwroot", "uploads");
             Directory.CreateDirectory(uploadDir);
             var destPath = Path.Combine(uploadDir, "logo" + ext);
             foreach (var old in Directory.GetFiles(uploadDir, "logo.*")) File.Delete(old);
@@ -368,8 +368,8 @@ if (!isFirstRun)
             logoPath = destPath;
         }
         // Ein angegebener Pfad muss im Upload-Ordner liegen
-        if (!string.IsNullOrWhiteSpace(logoPath) && !Path.GetFullPath(logoPath).StartsWith(
-                Path.GetFullPath(Path.Combine(env.WebRootPath ?? "wwwroot", "uploads")) + Path.DirectorySeparatorChar))
+        if (!string.IsNullOrWhiteSpace(logoPath)
+            && !Path.GetFullPath(logoPath).StartsWith(Path.GetFullPath(uploadDir) + Path.DirectorySeparatorChar))
             return Results.BadRequest(new { message = "Logo-Pfad muss im Upload-Ordner liegen." });
 
         var envPath = Path.Combine(env.ContentRootPath, "appsettings.Local.json");
@@ -378,7 +378,6 @@ if (!isFirstRun)
         if (string.IsNullOrWhiteSpace(logoPath))
         {
             root.Remove("Firmendaten");
-            var uploadDir = Path.Combine(env.WebRootPath ?? "wwwroot", "uploads");
             if (Directory.Exists(uploadDir))
                 foreach (var old in Directory.GetFiles(uploadDir, "logo.*")) File.Delete(old);
         }

@@ -242,8 +242,13 @@ internal sealed class Table(List<float> columns, List<Wrapper> header, List<Wrap
         var widths = Widths(width);
         var used = RowHeight(c, header, widths);
         int count = 0;
-        while (count < rows.Count && used + RowHeight(c, rows[count], widths) <= avail)
-            used += RowHeight(c, rows[count++], widths);
+        while (count < rows.Count)
+        {
+            var h = RowHeight(c, rows[count], widths);
+            if (used + h > avail) break;
+            used += h;
+            count++;
+        }
         if (count == rows.Count) return (this, null);
         if (count == 0) return (null, this);
         return (new Table(columns, header, rows.Take(count).ToList()),

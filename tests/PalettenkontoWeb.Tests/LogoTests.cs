@@ -91,7 +91,7 @@ public class LogoTests(TestApp app)
         // Ohne das Antiforgery-Token der Seite (etwa von einer fremden Seite aus) wird nichts geändert.
         var ohneToken = new MultipartFormDataContent { { new ByteArrayContent(Convert.FromBase64String(Logo)), "file", "logo.png" } };
         await Abgelehnt(ohneToken, "Sicherheitstoken fehlt oder ist ungültig.");
-        Assert.False(Directory.Exists(Path.Combine(app.ContentRoot, "wwwroot", "uploads")) &&
-                     Directory.GetFiles(Path.Combine(app.ContentRoot, "wwwroot", "uploads")).Length > 0);
+        var uploads = Path.Combine(app.ContentRoot, "wwwroot", "uploads");
+        Assert.False(Directory.Exists(uploads) && Directory.GetFiles(uploads).Length > 0);
     }
 }
