@@ -143,8 +143,8 @@ if (!isFirstRun)
 {
     app.MapGet("/api/me", async (HttpContext ctx, BenutzerRepository benutzerRepo) =>
     {
-        var ip = ctx.User.Identity?.Name ?? "";
-        var b  = await benutzerRepo.GetByUsernameAsync(ip);
+        var benutzername = ctx.User.Identity?.Name ?? "";
+        var b  = await benutzerRepo.GetByUsernameAsync(benutzername);
         return b is null
             ? Results.NotFound()
             : Results.Ok(new { ip = b.Benutzername, lockedTp = b.LockedTp });
@@ -152,8 +152,8 @@ if (!isFirstRun)
 
     app.MapGet("/api/benutzer/profil", async (HttpContext ctx, BenutzerRepository benutzerRepo) =>
     {
-        var ip = ctx.User.Identity?.Name ?? "";
-        var b  = await benutzerRepo.GetByUsernameAsync(ip);
+        var benutzername = ctx.User.Identity?.Name ?? "";
+        var b  = await benutzerRepo.GetByUsernameAsync(benutzername);
         return b is null
             ? Results.NotFound()
             : Results.Ok(new
@@ -172,8 +172,8 @@ if (!isFirstRun)
         HttpContext ctx,
         BenutzerRepository benutzerRepo) =>
     {
-        var ip = ctx.User.Identity?.Name ?? "";
-        await benutzerRepo.UpdateProfileAsync(ip,
+        var benutzername = ctx.User.Identity?.Name ?? "";
+        await benutzerRepo.UpdateProfileAsync(benutzername,
             req.Vorname?.Trim()  ?? "",
             req.Nachname?.Trim() ?? "",
             req.Email?.Trim()    ?? "",
@@ -206,8 +206,8 @@ if (!isFirstRun)
         request.Tp1Key = benutzerLocked.LockedTp; // Tp1 IMMER gelockter User → serverseitige Validierung
 
         // Pflichtfelder-Validierung
-        var sysRepo2 = ctx.RequestServices.GetRequiredService<SystemRepository>();
-        var pflichtfelder = await sysRepo2.GetMandatoryFieldsAsync();
+        var systemRepo = ctx.RequestServices.GetRequiredService<SystemRepository>();
+        var pflichtfelder = await systemRepo.GetMandatoryFieldsAsync();
         var fehlende = new List<string>();
         if (pflichtfelder.Contains("belegnr") && string.IsNullOrWhiteSpace(request.Belegnr))
             fehlende.Add("Belegnummer");
@@ -242,7 +242,7 @@ if (!isFirstRun)
             string? fotoFehler = null;
             if (request.Anhaenge.Count > 0)
             {
-                var (sysOk, docPath, sysErr) = await sysRepo2.CheckDocPathAsync();
+                var (sysOk, docPath, sysErr) = await systemRepo.CheckDocPathAsync();
                 if (sysOk)
                 {
                     fotoCount = await FotoStorage.SpeichereAnhaengeAsync(kopfKey, request.Anhaenge, docPath);
@@ -394,10 +394,10 @@ if (!isFirstRun)
     // Heartbeat-Endpoint (API), damit der Client im Hintergrund die Session offen halten kann
     app.MapGet("/api/session/heartbeat", (HttpContext ctx) =>
     {
-        var ip = ctx.User.Identity?.Name ?? "";
+        var benutzername = ctx.User.Identity?.Name ?? "";
         var deviceId = ctx.User.Claims.FirstOrDefault(c => c.Type == "device_id")?.Value ?? "unknown";
-        var connUser = ip + "@" + deviceId;
-        if (!string.IsNullOrEmpty(ip))
+        var connUser = benutzername + "@" + deviceId;
+        if (!string.IsNullOrEmpty(benutzername))
             PalettenkontoWeb.Services.TickService.UpdateHeartbeat(connUser);
         return Results.Ok(new { ok = true });
     }).RequireAuthorization();
@@ -405,13 +405,13 @@ if (!isFirstRun)
     // Abmelden-Endpoint für API/AJAX
     app.MapPost("/api/session/logout", async (HttpContext ctx, ConnectionRepository connRepo) =>
     {
-        var ip = ctx.User.Identity?.Name ?? "";
+        var benutzername = ctx.User.Identity?.Name ?? "";
         var deviceId = ctx.User.Claims.FirstOrDefault(c => c.Type == "device_id")?.Value ?? "unknown";
-        var connUser = ip + "@" + deviceId;
+        var connUser = benutzername + "@" + deviceId;
         var key = PalettenkontoWeb.Services.TickService.GetConnectionKey(connUser);
         var logger = ctx.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger("SessionLogout");
         logger.LogInformation("API-Logout: Benutzer='{Benutzer}' DeviceId={Device} ConnectionKey={Key}",
-            ip, deviceId, key);
+            benutzername, deviceId, key);
         if (key.HasValue)
         {
             await connRepo.LogoffAsync(key.Value);

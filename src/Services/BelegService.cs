@@ -155,12 +155,12 @@ namespace PalettenkontoWeb.Services
                             {
                                 // Shared header cell style so all four header cells get the same
                                 // background and padding.
-                                static IContainer HS(IContainer c) =>
+                                static IContainer HeaderCellStyle(IContainer c) =>
                                     c.Background(Color.FromHex("#1E3A5F")).Padding(6);
-                                h.Cell().Element(HS).Text("Ladungsträger").Bold().FontColor(Colors.White).FontSize(9);
-                                h.Cell().Element(HS).AlignRight().Text("Eingang").Bold().FontColor(Colors.White).FontSize(9);
-                                h.Cell().Element(HS).AlignRight().Text("Ausgang").Bold().FontColor(Colors.White).FontSize(9);
-                                h.Cell().Element(HS).Text("Bemerkung").Bold().FontColor(Colors.White).FontSize(9);
+                                h.Cell().Element(HeaderCellStyle).Text("Ladungsträger").Bold().FontColor(Colors.White).FontSize(9);
+                                h.Cell().Element(HeaderCellStyle).AlignRight().Text("Eingang").Bold().FontColor(Colors.White).FontSize(9);
+                                h.Cell().Element(HeaderCellStyle).AlignRight().Text("Ausgang").Bold().FontColor(Colors.White).FontSize(9);
+                                h.Cell().Element(HeaderCellStyle).Text("Bemerkung").Bold().FontColor(Colors.White).FontSize(9);
                             });
 
                             bool odd = false;

@@ -29,47 +29,47 @@ public class TickService : BackgroundService
     }
 
     /// <summary>Registriert eine Session in der In-Memory-Tracking-Liste.</summary>
-    public static void RegisterSession(string benutzername, long connectionKey)
+    public static void RegisterSession(string connectionUser, long connectionKey)
     {
         lock (_lock)
         {
-            _activeSessions[benutzername] = connectionKey;
-            _lastHeartbeat[benutzername] = DateTime.UtcNow;
+            _activeSessions[connectionUser] = connectionKey;
+            _lastHeartbeat[connectionUser] = DateTime.UtcNow;
         }
     }
 
     /// <summary>Entfernt eine Session aus der Tracking-Liste.</summary>
-    public static void UnregisterSession(string benutzername)
+    public static void UnregisterSession(string connectionUser)
     {
         lock (_lock)
         {
-            _activeSessions.Remove(benutzername);
-            _lastHeartbeat.Remove(benutzername);
+            _activeSessions.Remove(connectionUser);
+            _lastHeartbeat.Remove(connectionUser);
         }
     }
 
     /// <summary>Gibt den ConnectionKey für einen Benutzer zurück.</summary>
-    public static long? GetConnectionKey(string benutzername)
+    public static long? GetConnectionKey(string connectionUser)
     {
         lock (_lock)
         {
-            return _activeSessions.TryGetValue(benutzername, out var key) ? key : null;
+            return _activeSessions.TryGetValue(connectionUser, out var key) ? key : null;
         }
     }
 
     /// <summary>Prüft ob ein Benutzer noch als aktive Session getrackt wird.</summary>
-    public static bool IsRegistered(string benutzername)
+    public static bool IsRegistered(string connectionUser)
     {
-        lock (_lock) { return _activeSessions.ContainsKey(benutzername); }
+        lock (_lock) { return _activeSessions.ContainsKey(connectionUser); }
     }
 
     /// <summary>Aktualisiert den Heartbeat-Zeitstempel für einen Benutzer.</summary>
-    public static void UpdateHeartbeat(string benutzername)
+    public static void UpdateHeartbeat(string connectionUser)
     {
         lock (_lock)
         {
-            if (_activeSessions.ContainsKey(benutzername))
-                _lastHeartbeat[benutzername] = DateTime.UtcNow;
+            if (_activeSessions.ContainsKey(connectionUser))
+                _lastHeartbeat[connectionUser] = DateTime.UtcNow;
         }
     }
 
@@ -89,7 +89,7 @@ public class TickService : BackgroundService
                 intervallSek = await repo.GetTickIntervallAsync();
                 var timeoutThreshold = DateTime.UtcNow.AddSeconds(-(intervallSek * 2));
 
-                List<(string Benutzer, long Key, DateTime Heartbeat)> snapshot;
+                List<(string ConnectionUser, long Key, DateTime Heartbeat)> snapshot;
                 lock (_lock)
                 {
                     snapshot = _activeSessions.Select(kv =>
@@ -97,13 +97,13 @@ public class TickService : BackgroundService
                         .ToList();
                 }
 
-                foreach (var (benutzername, key, lastHeartbeat) in snapshot)
+                foreach (var (connectionUser, key, lastHeartbeat) in snapshot)
                 {
                     if (lastHeartbeat < timeoutThreshold)
                     {
                         _logger.LogInformation(
                             "Dead Session erkannt: {Benutzer} (letzter Heartbeat {Alter}s her) — wird entfernt",
-                            benutzername, (int)(DateTime.UtcNow - lastHeartbeat).TotalSeconds);
+                            connectionUser, (int)(DateTime.UtcNow - lastHeartbeat).TotalSeconds);
                         try
                         {
                             await repo.LogoffAsync(key);
@@ -114,8 +114,8 @@ public class TickService : BackgroundService
                         }
                         lock (_lock)
                         {
-                            _activeSessions.Remove(benutzername);
-                            _lastHeartbeat.Remove(benutzername);
+                            _activeSessions.Remove(connectionUser);
+                            _lastHeartbeat.Remove(connectionUser);
                         }
                     }
                     else
