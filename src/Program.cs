@@ -51,7 +51,7 @@ else
 }
 
 // Cookie-Auth — kein statischer Timeout
-builder.Services.AddAuthentication("Cookies")
+builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>
     {
         options.LoginPath             = "/Login";
@@ -398,7 +398,7 @@ if (!isFirstRun)
         var deviceId = ctx.User.Claims.FirstOrDefault(c => c.Type == "device_id")?.Value ?? "unknown";
         var connUser = benutzername + "@" + deviceId;
         if (!string.IsNullOrEmpty(benutzername))
-            PalettenkontoWeb.Services.TickService.UpdateHeartbeat(connUser);
+            TickService.UpdateHeartbeat(connUser);
         return Results.Ok(new { ok = true });
     }).RequireAuthorization();
 
@@ -408,16 +408,16 @@ if (!isFirstRun)
         var benutzername = ctx.User.Identity?.Name ?? "";
         var deviceId = ctx.User.Claims.FirstOrDefault(c => c.Type == "device_id")?.Value ?? "unknown";
         var connUser = benutzername + "@" + deviceId;
-        var key = PalettenkontoWeb.Services.TickService.GetConnectionKey(connUser);
+        var key = TickService.GetConnectionKey(connUser);
         var logger = ctx.RequestServices.GetRequiredService<ILoggerFactory>().CreateLogger("SessionLogout");
         logger.LogInformation("API-Logout: Benutzer='{Benutzer}' DeviceId={Device} ConnectionKey={Key}",
             benutzername, deviceId, key);
         if (key.HasValue)
         {
             await connRepo.LogoffAsync(key.Value);
-            PalettenkontoWeb.Services.TickService.UnregisterSession(connUser);
+            TickService.UnregisterSession(connUser);
         }
-        await ctx.SignOutAsync("Cookies");
+        await ctx.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
         return Results.Ok(new { ok = true });
     }).RequireAuthorization();
 

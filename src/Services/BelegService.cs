@@ -13,10 +13,10 @@ namespace PalettenkontoWeb.Services
     public class BelegService
     {
         private readonly BuchungRepository   _repo;
-        private readonly Microsoft.Extensions.Configuration.IConfiguration _config;
+        private readonly IConfiguration _config;
 
         public BelegService(BuchungRepository repo,
-                            Microsoft.Extensions.Configuration.IConfiguration config)
+                            IConfiguration config)
         { _repo = repo; _config = config; }
 
         static BelegService()
@@ -47,7 +47,7 @@ namespace PalettenkontoWeb.Services
                 var localPath = Path.Combine(AppContext.BaseDirectory, "appsettings.Local.json");
                 if (File.Exists(localPath))
                 {
-                    var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(localPath));
+                    var json = JsonDocument.Parse(File.ReadAllText(localPath));
                     if (json.RootElement.TryGetProperty("Firmendaten", out var fd) &&
                         fd.TryGetProperty("LogoPfad", out var lp))
                         logoPath = lp.GetString() ?? "";

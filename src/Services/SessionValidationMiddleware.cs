@@ -13,9 +13,9 @@ namespace PalettenkontoWeb.Services;
 public class SessionValidationMiddleware
 {
     private readonly RequestDelegate _next;
-    private readonly Microsoft.Extensions.Logging.ILogger<SessionValidationMiddleware> _logger;
+    private readonly ILogger<SessionValidationMiddleware> _logger;
 
-    public SessionValidationMiddleware(RequestDelegate next, Microsoft.Extensions.Logging.ILogger<SessionValidationMiddleware> logger)
+    public SessionValidationMiddleware(RequestDelegate next, ILogger<SessionValidationMiddleware> logger)
     {
         _next = next;
         _logger = logger;
