@@ -278,32 +278,20 @@ if (!isFirstRun)
 
     // UserField-Vorschläge (Flags + Userliste für Autocomplete)
     app.MapGet("/api/userfields/config", async (SystemRepository repo) =>
-    {
-        var config = await repo.GetUserFieldConfigsAsync();
-        return Results.Ok(config);
-    }).RequireAuthorization();
+        Results.Ok(await repo.GetUserFieldConfigsAsync())).RequireAuthorization();
 
     app.MapGet("/api/userfields/suggestions", async (
         int field, string fillType, string? autoFillType, long? tpKey, string? q, SystemRepository repo) =>
     {
         if (fillType == "Userlist")
-        {
-            var list = await repo.GetUserListSuggestionsAsync(field, q);
-            return Results.Ok(list);
-        }
+            return Results.Ok(await repo.GetUserListSuggestionsAsync(field, q));
         else if (fillType == "AutoFill")
-        {
-            var list = await repo.GetAutoFillSuggestionsAsync(field, autoFillType ?? "FillGlobal", tpKey ?? 0, q);
-            return Results.Ok(list);
-        }
+            return Results.Ok(await repo.GetAutoFillSuggestionsAsync(field, autoFillType ?? "FillGlobal", tpKey ?? 0, q));
         return Results.Ok(new List<string>());
     }).RequireAuthorization();
 
     app.MapGet("/api/mandatory-fields", async (SystemRepository repo) =>
-    {
-        var fields = await repo.GetMandatoryFieldsAsync();
-        return Results.Ok(fields);
-    }).RequireAuthorization();
+        Results.Ok(await repo.GetMandatoryFieldsAsync())).RequireAuthorization();
 
     app.MapGet("/api/docpath/check", async (SystemRepository repo) =>
     {

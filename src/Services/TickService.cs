@@ -151,7 +151,7 @@ public class TickService : BackgroundService
                 try
                 {
                     var allConns = await repo.GetAllConnectionsAsync();
-                    var activeKeys = new HashSet<long>();
+                    HashSet<long> activeKeys;
                     lock (_lock) { activeKeys = new HashSet<long>(_activeSessions.Values); }
 
                     var keysToRemove = new List<long>();
