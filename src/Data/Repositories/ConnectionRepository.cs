@@ -69,7 +69,7 @@ public class ConnectionRepository(NpgsqlDataSource db)
 
     public async Task DeleteUserConnectionsAsync(string benutzername)
     {
-        // Only for regular email-based sessions
+        // Nur Web-Connections (Benutzer@DeviceId)
         if (!benutzername.Contains('@')) return;
 
         await using var cmd = db.CreateCommand(
